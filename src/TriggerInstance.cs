@@ -120,14 +120,8 @@ namespace AutoMate.Triggers.Runtime
         {
             try
             {
-                // These lookaheads insert a copy in front of every brace, so "{0}" becomes
-                // "{{0}}". The text is then escaped, and args are not substituted into it. A
-                // format error is logged at Error level rather than thrown.
-                string pattern = @"(?=\{)"; string repattern = @"(?=\})";
-
-                string result = Regex.Replace(format, pattern, "{"); result = Regex.Replace(result, repattern, "}");
-
-                this.Log(LogLevel.Verbose, string.Format(result, args));
+                // A format error is logged at Error level rather than thrown.
+                this.Log(LogLevel.Verbose, string.Format(format, args));
             }
             catch (Exception ex)
             {
@@ -214,6 +208,7 @@ namespace AutoMate.Triggers.Runtime
             _PreviouslyPolled = null;
             this.IsInImmediateMode = isInImmediateMode;
             this.Binder = binder;
+            this.Trigger = this.InstanceList.Trigger;
             this.Initialized(this, new InstanceInitializedEventArgs()
             {
                 Binder = binder,

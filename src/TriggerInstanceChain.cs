@@ -413,7 +413,7 @@ namespace AutoMate.Triggers.Runtime
 
             lock (_runtimesLock)
             {
-                // Matches ids ignoring case, but InstanceMap.Remove uses the map's own comparer.
+                // Matches ids ignoring case; the map entry is removed under the instance's own id.
                 index = Instances.FindIndex(trigger => String.Equals(trigger.Id, id, StringComparison.InvariantCultureIgnoreCase));
 
                 if (index >= 0)
@@ -422,7 +422,7 @@ namespace AutoMate.Triggers.Runtime
                     instance.IsEnabled = false;
 
                     Instances.RemoveAt(index);
-                    InstanceMap.Remove(id);
+                    InstanceMap.Remove(instance.Id);
 
                     // Disabled before removal and disposal so it stops acting before it leaves the
                     // list.
@@ -779,10 +779,24 @@ namespace AutoMate.Triggers.Runtime
 		}
 
 		/// <summary>
-		/// Always reports success without changing any instance.
+		/// Switches one instance; false for an unknown id. While the chain is disabled the
+		/// change waits for its next enable, as in AttachInstance.
 		/// </summary>
 		public bool Enable(string triggerId, bool isEnabled)
 		{
+			lock (_runtimesLock)
+			{
+				TriggerInstance instance = GetInstance(triggerId);
+				if (instance == null)
+					return false;
+
+				if (IsEnabled)
+					instance.IsEnabled = isEnabled;
+				else if (!isEnabled)
+					_PreviouslyEnabledTriggers.Remove(instance.Id);
+				else if (!_PreviouslyEnabledTriggers.Contains(instance.Id))
+					_PreviouslyEnabledTriggers.Add(instance.Id);
+			}
 			return true;
 		}
 
