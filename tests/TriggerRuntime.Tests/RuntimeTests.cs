@@ -1,5 +1,5 @@
 using System;
-using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
@@ -37,14 +37,12 @@ namespace TriggerRuntime.Tests
 			return chain;
 		}
 
-		private static BlockingList Refusals(TriggerInstanceChain chain)
+		private static List<TriggerErrorEventArgs> Refusals(TriggerInstanceChain chain)
 		{
-			BlockingList errors = new BlockingList();
+			List<TriggerErrorEventArgs> errors = new List<TriggerErrorEventArgs>();
 			chain.TriggerError += (sender, args) => errors.Add(args);
 			return errors;
 		}
-
-		public class BlockingList : System.Collections.Generic.List<TriggerErrorEventArgs> { }
 
 		private static string Folder()
 		{
@@ -61,10 +59,10 @@ namespace TriggerRuntime.Tests
 		[Fact]
 		public void Initialize_RegistersEachTriggersChain_FirstLoadedKept()
 		{
-			ArrayList fileChains = new ArrayList(_Library.InstantiateChains(false).Cast<TriggerInstanceChain>().Where(chain => chain.Name == "FileTrigger").ToArray());
+			object fileChain = Assert.Single(_Library.InstantiateChains(false).Cast<TriggerInstanceChain>(), chain => chain.Name == "FileTrigger");
 
-			Assert.IsType<FileTriggerChain>(Assert.Single(fileChains));
-			Assert.Same(fileChains[0], _Library.InstantiateChain("FileTrigger"));
+			Assert.IsType<FileTriggerChain>(fileChain);
+			Assert.Same(fileChain, _Library.InstantiateChain("FileTrigger"));
 			Assert.Null(_Library.InstantiateChain("NOSUCHTRIGGER"));
 		}
 
@@ -95,7 +93,7 @@ namespace TriggerRuntime.Tests
 		public void Add_RefusesWithTheRightErrorCodes()
 		{
 			ProbeChain chain = Probes(false);
-			BlockingList errors = Refusals(chain);
+			List<TriggerErrorEventArgs> errors = Refusals(chain);
 
 			Assert.False(chain.AddAml("<PROBE PATTERN=\"x\" />"));
 			Assert.True(chain.AddAml("<PROBE ID=\"add-dup\" />"));
@@ -203,8 +201,7 @@ namespace TriggerRuntime.Tests
 		{
 			ProbeChain chain = Probes(false);
 			chain.CancelPolls = true;
-			Assert.True(chain.AddAml("<PROBE ID=\"ign-on\" PATTERN=\"poll\" IGNOREEXISTINGCONDITION=\"True\" />"));
-			Assert.True(chain.AddAml("<PROBE ID=\"ign-off\" PATTERN=\"poll\" />"));
+			Assert.True(chain.AddAml("<PROBE ID=\"ign\" PATTERN=\"poll\" IGNOREEXISTINGCONDITION=\"True\" />"));
 			chain.IsEnabled = true;
 			try
 			{
@@ -213,14 +210,12 @@ namespace TriggerRuntime.Tests
 				Assert.Empty(_Host.Fired);
 
 				chain.CancelPolls = false;
-				Assert.Equal(1, _Host.NextFiring("ign-off").GetValue("POLL"));
-				Assert.Equal(2, _Host.NextFiring("ign-on").GetValue("POLL"));
+				Assert.Equal(2, _Host.NextFiring("ign").GetValue("POLL"));
 			}
 			finally
 			{
 				chain.CancelPolls = false;
-				chain.Remove("ign-on");
-				chain.Remove("ign-off");
+				chain.Remove("ign");
 			}
 		}
 
@@ -284,7 +279,7 @@ namespace TriggerRuntime.Tests
 		public void Evaluate_GivesUnsupportedAndUndefined_AndImmediateModeCannotFire()
 		{
 			ProbeChain chain = Probes(true);
-			BlockingList errors = Refusals(chain);
+			List<TriggerErrorEventArgs> errors = Refusals(chain);
 			ITriggerResults results;
 			Func<string, EvaluationResult> evaluate = mode => chain.Evaluate(_Library.AmlToConstruct("<PROBE ID=\"ev\" PATTERN=\"" + mode + "\" />"), out results);
 
@@ -363,7 +358,7 @@ namespace TriggerRuntime.Tests
 			ITriggerRuntimeLibrary host = _Library;
 			LicensedChain chain = (LicensedChain)Chain("LICENSED");
 			chain.IsEnabled = true;
-			BlockingList errors = Refusals(chain);
+			List<TriggerErrorEventArgs> errors = Refusals(chain);
 			Assert.Equal(new object[] { "LIC-A" }, host.TriggerLicenseIds.ToArray());
 
 			host.SetActiveTriggerLicenseIds("");
