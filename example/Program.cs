@@ -10,19 +10,19 @@ namespace FileTriggerExample
 	/// <summary>
 	/// Plays the host's part: prints what the runtime reports.
 	/// </summary>
-	public class HostCallback : TriggerRuntimeCallback, ITriggerRuntimeCallback
+	public class HostCallback : TriggerRuntimeCallback
 	{
-		void ITriggerRuntimeCallback.TriggerFiredEvent(string aml, ITriggerResults results)
+		public override void TriggerFiredEvent(string aml, ITriggerResults results)
 		{
 			Console.WriteLine("Fired: " + string.Join(" ", results.GetKeyValuePairs().Cast<string>()));
 		}
 
-		void ITriggerRuntimeCallback.TriggerErrorEvent(string aml, int errorCode, string message)
+		public override void TriggerErrorEvent(string aml, int errorCode, string message)
 		{
 			Console.WriteLine("Error {0}: {1} {2}", errorCode, message, aml);
 		}
 
-		void ITriggerRuntimeCallback.WriteToLogEvent(string aml, string message, LogLevel logLevel)
+		public override void WriteToLogEvent(string aml, string message, LogLevel logLevel)
 		{
 			Console.WriteLine("{0}: {1} {2}", logLevel, message, aml);
 		}

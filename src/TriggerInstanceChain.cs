@@ -583,7 +583,7 @@ namespace AutoMate.Triggers.Runtime
                     instance.InstanceList = this;
 
                     // Events are hooked before initialization so errors and logs raised during it
-                    // reach the host; they are unhooked if it throws.
+                    // reach the host; they are unhooked and the instance disposed if it throws.
                     AttachEvents(instance);
                     try
                     {
@@ -596,11 +596,13 @@ namespace AutoMate.Triggers.Runtime
                     catch (TriggerException e)
                     {
                         DetachEvents(instance);
+                        instance.Dispose();
                         RaiseTriggerError(binder, e.Code, e.Message);
                     }
                     catch (Exception e)
                     {
                         DetachEvents(instance);
+                        instance.Dispose();
                         RaiseTriggerError(binder, TriggerInitializationException.InitializationErrorCode, string.Format(R.ErrorTriggerInitialization_f, e.Message));
                     }
                 }
@@ -646,10 +648,14 @@ namespace AutoMate.Triggers.Runtime
 
 		/// <summary>
 		/// Replaces an instance by removing it and adding the binder again; false if the id is
-		/// unknown.
+		/// unknown, or if the new binder is refused, when the old binder is added back.
 		/// </summary>
 		public bool Update(IBinder binder)
 		{
+			// A null binder or id is refused as Add refuses it.
+			if (binder == null || binder.InstanceId == null)
+				return Add(binder);
+
 			// add license checking
 			if (!IsValidLicense())
 			{
@@ -665,7 +671,11 @@ namespace AutoMate.Triggers.Runtime
                 TriggerInstance instance = InstanceMap[binder.InstanceId];
                 DetachInstance(binder.InstanceId);
 
-                return Add(binder);
+                if (Add(binder))
+                    return true;
+
+                Add(instance.Binder);
+                return false;
             }
         }
 

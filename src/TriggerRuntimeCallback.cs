@@ -8,58 +8,58 @@ namespace AutoMate.Triggers.Runtime
 	/// </summary>
 	public abstract class TriggerRuntimeCallback : ITriggerRuntimeCallback
 	{
-		public string GetTaskNameByTaskID(string taskID)
+		public virtual string GetTaskNameByTaskID(string taskID)
 		{
 			// Callers get an empty string, never null, when no task name is known.
 			return string.Empty;
 		}
 
-		public void TriggerErrorEvent(string aml, int errorCode, string message)
+		public virtual void TriggerErrorEvent(string aml, int errorCode, string message)
 		{
             // Do nothing, implementation optional
 		}
 
-		public void TriggerInstanceFiredEvent(string triggerID, string InstanceID, ITriggerResults results)
+		public virtual void TriggerInstanceFiredEvent(string triggerID, string InstanceID, ITriggerResults results)
 		{
             // Do nothing, implementation optional
 		}
 
-		public void TriggerFiredEvent(string aml, ITriggerResults results)
+		public virtual void TriggerFiredEvent(string aml, ITriggerResults results)
 		{
             // Do nothing, implementation optional
 		}
 
-		public void TriggerUpdateEvent(string aml)
+		public virtual void TriggerUpdateEvent(string aml)
 		{
             // Do nothing, implementation optional
 		}
 
-		public void WriteToLogEvent(string aml, string message, LogLevel logLevel)
+		public virtual void WriteToLogEvent(string aml, string message, LogLevel logLevel)
 		{
             // Do nothing, implementation optional
 		}
 
-		public bool IsRunningAsService()
+		public virtual bool IsRunningAsService()
 		{
 			return false;
 		}
 
-		public int GetSNMPTrapPort()
+		public virtual int GetSNMPTrapPort()
 		{
 			return 0;
 		}
 
-		public string GetDefaultUserName()
+		public virtual string GetDefaultUserName()
 		{
 			return "";
 		}
 
-		public string GetDefaultPassword()
+		public virtual string GetDefaultPassword()
 		{
 			return "";
 		}
 
-		public string GetDefaultDomain()
+		public virtual string GetDefaultDomain()
 		{
 			return "";
 		}

@@ -108,7 +108,7 @@ namespace TriggerRuntime.Tests
 		}
 
 		[Fact]
-		public void Update_ReplacesAKnownTrigger_FalseForAnUnknownId()
+		public void Update_ReplacesAKnownTrigger_FalseForAnUnknownIdOrAFailedReplacement()
 		{
 			TriggerInstanceChain chain = Chain("FILETRIGGER");
 			string folder = Folder(), other = Folder();
@@ -122,6 +122,14 @@ namespace TriggerRuntime.Tests
 			Assert.Equal("*.log", chain.GetConstruct("upd")["PATTERN"]);
 
 			Assert.False(chain.UpdateAml(FileAml("upd-unknown", folder)));
+			Assert.False(chain.UpdateAml("<NOSUCHTRIGGER ID=\"upd\" />"));
+			Assert.False(chain.UpdateAml("<FILETRIGGER FOLDER=\"" + folder + "\" />"));
+
+			ProbeChain probes = Probes(true);
+			Assert.True(probes.AddAml("<PROBE ID=\"upd-keep\" />"));
+			string kept = probes.GetAml("upd-keep");
+			Assert.False(probes.UpdateAml("<PROBE ID=\"upd-keep\" PATTERN=\"init-crash\" />"));
+			Assert.Equal(kept, probes.GetAml("upd-keep"));
 		}
 
 		[Fact]

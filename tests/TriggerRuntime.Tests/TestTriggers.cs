@@ -123,17 +123,17 @@ namespace TriggerRuntime.Tests
 	/// <summary>
 	/// The host's part: records what the runtime reports.
 	/// </summary>
-	public class Recorder : TriggerRuntimeCallback, ITriggerRuntimeCallback
+	public class Recorder : TriggerRuntimeCallback
 	{
 		public readonly BlockingCollection<ITriggerResults> Fired = new BlockingCollection<ITriggerResults>();
 		public readonly BlockingCollection<Tuple<string, int, string>> Errors = new BlockingCollection<Tuple<string, int, string>>();
 		public readonly BlockingCollection<Tuple<string, string, LogLevel>> Logs = new BlockingCollection<Tuple<string, string, LogLevel>>();
 		public readonly BlockingCollection<string> Updates = new BlockingCollection<string>();
 
-		void ITriggerRuntimeCallback.TriggerFiredEvent(string aml, ITriggerResults results) { Fired.Add(results); }
-		void ITriggerRuntimeCallback.TriggerErrorEvent(string aml, int errorCode, string message) { Errors.Add(Tuple.Create(aml, errorCode, message)); }
-		void ITriggerRuntimeCallback.WriteToLogEvent(string aml, string message, LogLevel logLevel) { Logs.Add(Tuple.Create(aml, message, logLevel)); }
-		void ITriggerRuntimeCallback.TriggerUpdateEvent(string aml) { Updates.Add(aml); }
+		public override void TriggerFiredEvent(string aml, ITriggerResults results) { Fired.Add(results); }
+		public override void TriggerErrorEvent(string aml, int errorCode, string message) { Errors.Add(Tuple.Create(aml, errorCode, message)); }
+		public override void WriteToLogEvent(string aml, string message, LogLevel logLevel) { Logs.Add(Tuple.Create(aml, message, logLevel)); }
+		public override void TriggerUpdateEvent(string aml) { Updates.Add(aml); }
 
 		/// <summary>
 		/// The next firing of the trigger with this id, or null after 15 seconds.
