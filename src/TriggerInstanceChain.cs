@@ -51,7 +51,7 @@ namespace AutoMate.Triggers.Runtime
 
 		protected readonly object _TimerLock = new object();
 
-		private object _runtimesLock = new object();
+		private object _InstancesLock = new object();
 
 		public string Name
 		{
@@ -123,25 +123,25 @@ namespace AutoMate.Triggers.Runtime
 
 			// Without the attribute, or if it names no instance type or a non-Trigger type, Name,
 			// Trigger and InstanceType stay null and CreateInstance returns null.
-			TriggerRuntimeAttribute rc = GetType().GetCustomAttributes(typeof(TriggerRuntimeAttribute), false).FirstOrDefault() as TriggerRuntimeAttribute;
-			if (rc != null && rc.RuntimeInstance != null)
+			TriggerRuntimeAttribute runtimeAttribute = GetType().GetCustomAttributes(typeof(TriggerRuntimeAttribute), false).FirstOrDefault() as TriggerRuntimeAttribute;
+			if (runtimeAttribute != null && runtimeAttribute.RuntimeInstance != null)
 			{
 				// setup Trigger instance
-				Type triggerType = rc.Executes;
+				Type triggerType = runtimeAttribute.Executes;
 				if (triggerType.IsSubclassOf(typeof(Trigger)))
 				{
-					TriggerAttribute ra = triggerType.GetCustomAttributes(typeof(TriggerAttribute), false).FirstOrDefault() as TriggerAttribute;
-					if (ra != null)
+					TriggerAttribute triggerAttribute = triggerType.GetCustomAttributes(typeof(TriggerAttribute), false).FirstOrDefault() as TriggerAttribute;
+					if (triggerAttribute != null)
 					{
-						_Name = ra.Id;
+						_Name = triggerAttribute.Id;
 
 						// Zero or negative values, including -1, leave the interval at zero, so
 						// the chain does not poll.
-						if (rc.PollIntervalMs > 0)
-							_PollInterval = TimeSpan.FromMilliseconds(rc.PollIntervalMs);
+						if (runtimeAttribute.PollIntervalMs > 0)
+							_PollInterval = TimeSpan.FromMilliseconds(runtimeAttribute.PollIntervalMs);
 
 						Trigger = (Trigger)Activator.CreateInstance(triggerType);
-						InstanceType = rc.RuntimeInstance;
+						InstanceType = runtimeAttribute.RuntimeInstance;
 					}
 				}
 			}
@@ -282,7 +282,7 @@ namespace AutoMate.Triggers.Runtime
 			{
                 _PreviouslyEnabledTriggers.Clear();
 
-                lock (_runtimesLock)
+                lock (_InstancesLock)
                 {
                     foreach (TriggerInstance instance in Instances)
                     {
@@ -298,7 +298,7 @@ namespace AutoMate.Triggers.Runtime
 			}
 			else
 			{
-				lock (_runtimesLock)
+				lock (_InstancesLock)
 				{
 					foreach (TriggerInstance instance in Instances)
 					{
@@ -321,7 +321,7 @@ namespace AutoMate.Triggers.Runtime
 
 		protected TriggerInstance GetInstance(string triggerId)
 		{
-            lock (_runtimesLock)
+            lock (_InstancesLock)
             {
                 if (InstanceMap.ContainsKey(triggerId) == false)
                     return null;
@@ -344,7 +344,7 @@ namespace AutoMate.Triggers.Runtime
             if (!_IsEnabled && !includeDisabled)
                 return;
 
-            lock (_runtimesLock)
+            lock (_InstancesLock)
             {
                 foreach (TriggerInstance instance in Instances)
                 {
@@ -371,7 +371,7 @@ namespace AutoMate.Triggers.Runtime
 
             if (_IsEnabled || includeDisabled)
             {
-                lock (_runtimesLock)
+                lock (_InstancesLock)
                 {
                     status = Instances.Where(instance => (instance.IsEnabled || includeDisabled)).Any(func);
                 }
@@ -388,7 +388,7 @@ namespace AutoMate.Triggers.Runtime
         /// </summary>
         private TriggerInstance AttachInstance(TriggerInstance instance)
 		{
-            lock (_runtimesLock)
+            lock (_InstancesLock)
             {
                 InstanceMap.Add(instance.Id, instance);
                 Instances.Add(instance); 
@@ -411,7 +411,7 @@ namespace AutoMate.Triggers.Runtime
 			TriggerInstance instance = null;
             int index = -1;
 
-            lock (_runtimesLock)
+            lock (_InstancesLock)
             {
                 // Matches ids ignoring case; the map entry is removed under the instance's own id.
                 index = Instances.FindIndex(trigger => String.Equals(trigger.Id, id, StringComparison.InvariantCultureIgnoreCase));
@@ -519,10 +519,10 @@ namespace AutoMate.Triggers.Runtime
 				{
 					if (Callback != null)
 					{
-						TriggerResults args2 = new TriggerResults(System.DateTimeOffset.Now, ConvertToAmlTagline(args.Binder));
+						TriggerResults results = new TriggerResults(System.DateTimeOffset.Now, ConvertToAmlTagline(args.Binder));
 						foreach (KeyValuePair<string, object> detail in args.Details)
-							args2.Add(detail.Key, detail.Value);
-						Callback.TriggerFiredEvent(ConvertToAml(args.Binder), args2);
+							results.Add(detail.Key, detail.Value);
+						Callback.TriggerFiredEvent(ConvertToAml(args.Binder), results);
 					}
 				}
 			}
@@ -568,14 +568,13 @@ namespace AutoMate.Triggers.Runtime
 				return false;
 			}
 
-			int index = -1;
+			bool added = false;
 
-            lock (_runtimesLock)
+            lock (_InstancesLock)
             {
                 if (InstanceMap.ContainsKey(binder.InstanceId))
                 {
                     RaiseTriggerError(binder, TriggerInstanceChain.AMTRIGGER_NOTUNIQUEID, R.ErrorDuplicateTriggerId);
-                    index = -1;
                 }
                 else
                 {
@@ -589,9 +588,7 @@ namespace AutoMate.Triggers.Runtime
                     {
                         instance.RaiseInitialize(binder, false);
                         AttachInstance(instance);
-                        // The new instance was just appended, so this is its index and only its
-                        // sign matters.
-                        index = Instances.Count - 1;
+                        added = true;
                     }
                     catch (TriggerException e)
                     {
@@ -608,7 +605,7 @@ namespace AutoMate.Triggers.Runtime
                 }
             }
 
-			return index >= 0;
+			return added;
 		}
 
 		/// <summary>
@@ -663,7 +660,7 @@ namespace AutoMate.Triggers.Runtime
 				return false;
 			}
 
-            lock (_runtimesLock)
+            lock (_InstancesLock)
             {
                 if (InstanceMap.ContainsKey(binder.InstanceId) == false)
                     return false;
@@ -698,7 +695,7 @@ namespace AutoMate.Triggers.Runtime
 		/// Builds a temporary instance in immediate mode, evaluates once and disposes it;
 		/// firingParams is set only on Success.
 		/// </summary>
-		public EvaluationResult Evaluate(AutoMate.Constructs.v11.TriggerConstruct construct, out ITriggerResults firingParams)
+		public EvaluationResult Evaluate(TriggerConstruct construct, out ITriggerResults firingParams)
 		{
 			firingParams = null;
 			IBinder binder = this.RuntimeLibrary.CreateAndInitializeBinder(construct);
@@ -781,7 +778,7 @@ namespace AutoMate.Triggers.Runtime
 		{
             TriggerInstance instance = null;
 
-            lock (_runtimesLock)
+            lock (_InstancesLock)
             {
                 instance = DetachInstance(triggerId);
             }
@@ -794,7 +791,7 @@ namespace AutoMate.Triggers.Runtime
 		/// </summary>
 		public bool Enable(string triggerId, bool isEnabled)
 		{
-			lock (_runtimesLock)
+			lock (_InstancesLock)
 			{
 				TriggerInstance instance = GetInstance(triggerId);
 				if (instance == null)
@@ -812,7 +809,7 @@ namespace AutoMate.Triggers.Runtime
 
 		public bool Contains(string triggerId)
 		{
-            lock (_runtimesLock)
+            lock (_InstancesLock)
             {
                 return InstanceMap.ContainsKey(triggerId);
             }
@@ -839,7 +836,7 @@ namespace AutoMate.Triggers.Runtime
 		public TriggerConstruct GetConstruct(string triggerId)
 		{
 			
-            lock (_runtimesLock)
+            lock (_InstancesLock)
             {
                 if (InstanceMap.ContainsKey(triggerId) == false)
                     return null;
@@ -854,7 +851,7 @@ namespace AutoMate.Triggers.Runtime
 
 		public string GetAml(string triggerId)
 		{
-            lock (_runtimesLock)
+            lock (_InstancesLock)
             { 
                 if (InstanceMap.ContainsKey(triggerId) == false)
                     return null;
@@ -869,7 +866,7 @@ namespace AutoMate.Triggers.Runtime
 		{
 			ArrayList constructs = new ArrayList();
 
-            lock (_runtimesLock)
+            lock (_InstancesLock)
             {
                 foreach (TriggerInstance instance in Instances)
                     constructs.Add(GetConstruct(instance.Id));
@@ -880,7 +877,7 @@ namespace AutoMate.Triggers.Runtime
 		public ArrayList GetAllAml()
 		{
 			ArrayList markup = new ArrayList();
-			lock (_runtimesLock)
+			lock (_InstancesLock)
 			{
 				foreach (TriggerInstance instance in Instances)
 					markup.Add(GetAml(instance.Id));
@@ -909,7 +906,7 @@ namespace AutoMate.Triggers.Runtime
 		public virtual void Dispose()
 		{
 			IsEnabled = false;
-            lock (_runtimesLock)
+            lock (_InstancesLock)
             {
                 while (Instances.Count > 0)
                     DetachInstance(Instances[0].Id);
