@@ -30,7 +30,7 @@ namespace AutoMate.Triggers.Runtime
 
         private object _InstanceChainsLock = new object();
 
-        protected delegate void ChainLoopingHandler(Triggers.Runtime.TriggerInstanceChain chain);
+        protected delegate void ChainLoopingHandler(TriggerInstanceChain chain);
 
         /// <summary>
         /// Runs the action on every chain while holding the chain lock. An exception from one chain
@@ -71,7 +71,7 @@ namespace AutoMate.Triggers.Runtime
                 try
                 {
 #pragma warning disable CA1416
-                    Assembly SPassy = domain.Load("AutoMate.Triggers.SPEventListener, Version=1.0.0.0, Culture=neutral, PublicKeyToken=ba75d086ed79e5d0");
+                    domain.Load("AutoMate.Triggers.SPEventListener, Version=1.0.0.0, Culture=neutral, PublicKeyToken=ba75d086ed79e5d0");
 #pragma warning restore CA1416
                     // if we made it here, the load was successful
                     break;
@@ -117,7 +117,7 @@ namespace AutoMate.Triggers.Runtime
 
             foreach (Type type in availableTypes)
             {
-                if (type.IsSubclassOf(typeof(Triggers.Runtime.TriggerInstanceChain)))
+                if (type.IsSubclassOf(typeof(TriggerInstanceChain)))
                 {
                     // A chain type is registered only when it has TriggerRuntimeAttribute with
                     // both Executes and RuntimeInstance set. Types without it are ignored
@@ -125,17 +125,17 @@ namespace AutoMate.Triggers.Runtime
                     TriggerRuntimeAttribute attribute = type.GetCustomAttributes(typeof(TriggerRuntimeAttribute), false).FirstOrDefault() as TriggerRuntimeAttribute;
                     if (attribute != null && attribute.Executes != null && attribute.RuntimeInstance != null)
                     {
-                        Trigger triggerInstance = LoadTriggerDefinition(attribute.Executes);
-                        if (triggerInstance != null)
+                        Trigger trigger = LoadTriggerDefinition(attribute.Executes);
+                        if (trigger != null)
                         {
                             // On a duplicate trigger key the first runtime loaded wins. That makes
                             // the load order in Initialize decide which runtime is used.
-                            if (Runtimes.ContainsKey(triggerInstance))
+                            if (Runtimes.ContainsKey(trigger))
                             {
-                                Debug.WriteLine(string.Format("A runtime for {0} has already been loaded", triggerInstance.GetType().Name));
+                                Debug.WriteLine(string.Format("A runtime for {0} has already been loaded", trigger.GetType().Name));
                             }
                             else
-                                Runtimes.Add(triggerInstance, type);
+                                Runtimes.Add(trigger, type);
                         }
                     }
                 }
@@ -151,7 +151,7 @@ namespace AutoMate.Triggers.Runtime
             if (!Runtimes.ContainsKey(trigger))
                 return null;
 
-            TriggerInstanceChain instance;
+            TriggerInstanceChain chain;
             lock (this._InstanceChainsLock)
             {
                 if (_InstanceChains.ContainsKey(trigger))
@@ -159,12 +159,12 @@ namespace AutoMate.Triggers.Runtime
 
                 // The runtime type needs a public parameterless constructor, because
                 // Activator.CreateInstance calls it.
-                instance = (TriggerInstanceChain)Activator.CreateInstance(Runtimes[trigger]);
-                instance.SetRuntimeLibrary(this);
-                _InstanceChains.Add(trigger, instance);
+                chain = (TriggerInstanceChain)Activator.CreateInstance(Runtimes[trigger]);
+                chain.SetRuntimeLibrary(this);
+                _InstanceChains.Add(trigger, chain);
             }
 
-            return instance;
+            return chain;
         }
 
         private string GetDefaultConfigurationPath()
@@ -218,7 +218,7 @@ namespace AutoMate.Triggers.Runtime
         }
 
         // The following functions are in support of the ITriggerRuntimeLibrary interface
-        private ArrayList InstantiateChainsByHost(HostProcess hostBy)
+        private ArrayList InstantiateChainsByHost(HostProcess host)
         {
             // A chain is created only when its attribute Host matches the requested host. The
             // exception is StartupInstanceChain under the Standard suite, which is created for
@@ -231,12 +231,12 @@ namespace AutoMate.Triggers.Runtime
                 if (!Runtimes.ContainsKey(trigger))
                     continue;
 
-                TriggerInstanceChain instanceList = null;
+                TriggerInstanceChain chain = null;
                 lock (_InstanceChainsLock)
                 {
                     if (_InstanceChains.ContainsKey(trigger))
                     {
-                        instanceList = _InstanceChains[trigger];
+                        chain = _InstanceChains[trigger];
                     }
                     else
                     {
@@ -247,12 +247,12 @@ namespace AutoMate.Triggers.Runtime
                         {
                             // The type name is compared without regard to case, so renaming that
                             // class changes this behaviour.
-                            if (attribute.Host == hostBy || (this.Suite == HostSuite.Standard && type.Name.Equals("StartupInstanceChain", StringComparison.InvariantCultureIgnoreCase)))
+                            if (attribute.Host == host || (this.Suite == HostSuite.Standard && type.Name.Equals("StartupInstanceChain", StringComparison.InvariantCultureIgnoreCase)))
                             {
                                 Debug.WriteLine(type.Name);
-                                instanceList = (TriggerInstanceChain)Activator.CreateInstance(type);
-                                instanceList.SetRuntimeLibrary(this);
-                                _InstanceChains.Add(trigger, instanceList);
+                                chain = (TriggerInstanceChain)Activator.CreateInstance(type);
+                                chain.SetRuntimeLibrary(this);
+                                _InstanceChains.Add(trigger, chain);
                             }
                             else
                                 Debug.WriteLine(type.Name + " skipped because of an incompatible HostSuite");
@@ -260,8 +260,8 @@ namespace AutoMate.Triggers.Runtime
                     }
                 }
 
-                if (instanceList != null)
-                    list.Add(instanceList);
+                if (chain != null)
+                    list.Add(chain);
             }
 
             return list;
@@ -285,7 +285,7 @@ namespace AutoMate.Triggers.Runtime
             ArrayList list = new ArrayList();
             
             this.ForEachChain(
-                    (Triggers.Runtime.TriggerInstanceChain chain) =>
+                    (TriggerInstanceChain chain) =>
                     {
                         list.AddRange(chain.GetAllAml());
                     });
@@ -298,7 +298,7 @@ namespace AutoMate.Triggers.Runtime
             ArrayList list = new ArrayList();
             
             this.ForEachChain(
-                    (Triggers.Runtime.TriggerInstanceChain chain) =>
+                    (TriggerInstanceChain chain) =>
                     {
                         list.AddRange(chain.GetAllConstructs());
                     });
@@ -325,11 +325,11 @@ namespace AutoMate.Triggers.Runtime
             // created.
             lock (this._InstanceChainsLock)
             {
-                foreach (TriggerInstanceChain list in this._InstanceChains.Values)
+                foreach (TriggerInstanceChain chain in this._InstanceChains.Values)
                 {
                     try
                     {
-                        list.Dispose();
+                        chain.Dispose();
                     }
                     catch
                     {
