@@ -144,7 +144,7 @@ namespace AutoMate.Triggers.Runtime
             IBinder binder = this.Binder;
             
             if (this.IsInImmediateMode)
-                throw new TriggerException(Resources.Triggers.R.ErrorCannotFireInImmediateMode);
+                throw new TriggerException(R.ErrorCannotFireInImmediateMode);
 
             // When polling with IgnoreExistingCondition set, firings are dropped until the first
             // poll has finished. This keeps conditions that were already true at startup from

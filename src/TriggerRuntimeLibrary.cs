@@ -312,7 +312,7 @@ namespace AutoMate.Triggers.Runtime
         // are the same for the method or property and when we call the method or property from any of the hierchical objects it will always call the latest(child)
         // implementation of the same in the Base class as well -  Don't remove this, compiler will not throw error if removed.
         #region ITriggerRuntimeLibrary Members
-        System.Collections.ArrayList ITriggerRuntimeLibrary.TriggerLicenseIds => base.TriggerLicenseIds;
+        ArrayList ITriggerRuntimeLibrary.TriggerLicenseIds => base.TriggerLicenseIds;
         
         void ITriggerRuntimeLibrary.SetActiveTriggerLicenseIds(string triggerLicenseIds) => base.SetActiveTriggerLicenseIds(triggerLicenseIds);
 
@@ -347,7 +347,7 @@ namespace AutoMate.Triggers.Runtime
         /// </summary>
         public TriggerConstruct AmlToConstruct(string aml)
         {
-            System.Diagnostics.Debug.WriteLine("AmlToConstruct being called with " + aml);
+            Debug.WriteLine("AmlToConstruct being called with " + aml);
             AmlTagline tagline = new AmlTagline();
             tagline.ParseAml(aml);
             IBinder binder = this.CreateAndInitializeBinder(tagline);
@@ -357,7 +357,7 @@ namespace AutoMate.Triggers.Runtime
 
         public string ConstructToAml(TriggerConstruct construct)
         {
-            System.Diagnostics.Debug.WriteLine("ConstructToAml being called with construct " + construct.GetType().ToString());
+            Debug.WriteLine("ConstructToAml being called with construct " + construct.GetType().ToString());
             // Any conversion failure, or a null tagline, gives an empty string rather than an
             // exception.
             string aml = string.Empty;
