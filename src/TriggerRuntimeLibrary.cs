@@ -312,7 +312,7 @@ namespace AutoMate.Triggers.Runtime
         // are the same for the method or property and when we call the method or property from any of the hierchical objects it will always call the latest(child)
         // implementation of the same in the Base class as well -  Don't remove this, compiler will not throw error if removed.
         #region ITriggerRuntimeLibrary Members
-        ArrayList ITriggerRuntimeLibrary.TriggerLicenseIds => base.TriggerLicenseIds;
+        System.Collections.ArrayList ITriggerRuntimeLibrary.TriggerLicenseIds => base.TriggerLicenseIds;
         
         void ITriggerRuntimeLibrary.SetActiveTriggerLicenseIds(string triggerLicenseIds) => base.SetActiveTriggerLicenseIds(triggerLicenseIds);
 
